@@ -419,7 +419,7 @@ namespace PriveDor
 
         private LauncherSelfUpdate SelfUpdater(Action<UpdateProgress> progress)
         {
-            return new LauncherSelfUpdate(typeof(Program).Assembly.Location, LauncherSelfUpdate.EmbeddedKey(), 2026111803, "1.1.0.2", progress);
+            return new LauncherSelfUpdate(typeof(Program).Assembly.Location, LauncherSelfUpdate.EmbeddedKey(), LauncherBuild.Sequence, LauncherBuild.Version, progress);
         }
         private async void CheckLauncherUpdate()
         {

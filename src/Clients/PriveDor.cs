@@ -40,7 +40,7 @@ namespace PriveDor.Clients
             Resolve("element/elementclient.exe");
         }
         public static ClientBindingConfig LoadConfig(string path) { return UpdateIO.ReadJson<ClientBindingConfig>(UpdateIO.ReadLimited(path, 16 * 1024)); }
-        public static ClientBaseline LoadBaseline(string path) { return UpdateIO.ReadJson<ClientBaseline>(UpdateIO.ReadLimited(path, 64L * 1024 * 1024)); }
+        public static ClientBaseline LoadBaseline(string path) { return UpdateIO.ReadJson<ClientBaseline>(UpdateIO.ReadLimited(path, 64 * 1024 * 1024)); }
         public static bool Inside(string path, string directory) { string a=path.TrimEnd('\\'); return string.Equals(a, directory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || path.StartsWith(directory.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase); }
         public static string Canonical(string path)
         {
