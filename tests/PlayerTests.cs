@@ -74,24 +74,7 @@ namespace PriveDor.Tests
         }
 
         [Fact]
-        public void QuickVerifyFindsCriticalDamageFullVerifyTheRestAndLaunchRefusesDamage()
-        {
-            using (var d = new TempDir()) using (var server = Serve(d)) using (var control = new WorkControl())
-            {
-                var client = new DistributionClient(d["game"], Helpers.PublicKey, null);
-                client.Install(server.Url, control);
-                File.WriteAllText(d["game/element/userdata/systemsettings.ini"], "[player edited]");
-                File.WriteAllText(d["game/element/data/extra.pck"], "EXTRA PACKAGE");
-                Assert.Equal(0, client.Verify(control, true));
-                Assert.Equal(1, client.Verify(control, false));
-                File.WriteAllText(d["game/element/ftdriver.dll"], "FT");
-                Assert.Equal(1, client.Verify(control, true));
-                Assert.Throws<InvalidDataException>(() => client.Launch(control));
-            }
-        }
-
-        [Fact]
-        public void StartInfoWritesTheSignedEndpointAndStartsInElement()
+        public void VerifyFindsDamageLaunchRefusesItAndStartInfoWritesTheSignedEndpoint()
         {
             using (var d = new TempDir()) using (var server = Serve(d)) using (var control = new WorkControl())
             {
@@ -102,6 +85,14 @@ namespace PriveDor.Tests
                 Assert.Contains("CurrentServerAddress=29000:game.example.org", File.ReadAllText(d["game/element/userdata/currentserver.ini"]));
                 Assert.Equal(Path.GetFullPath(d["game/element/elementclient.exe"]), start.FileName);
                 Assert.Equal(Path.GetFullPath(d["game/element"]), start.WorkingDirectory);
+
+                File.WriteAllText(d["game/element/userdata/systemsettings.ini"], "[player edited]");
+                File.WriteAllText(d["game/element/data/extra.pck"], "EXTRA PACKAGE");
+                Assert.Equal(0, client.Verify(control, true));
+                Assert.Equal(1, client.Verify(control, false));
+                File.WriteAllText(d["game/element/ftdriver.dll"], "FT");
+                Assert.Equal(1, client.Verify(control, true));
+                Assert.Throws<InvalidDataException>(() => client.Launch(control));
             }
         }
     }
