@@ -26,7 +26,7 @@ namespace PriveDor
         private readonly DistributionChannel channel;
         private LauncherRelease launcherUpdate;
         private WorkControl launcherCheck;
-        private string launcherStatus = "—";
+        private string launcherStatus = "—", recoveryStatus = "";
         private DistributionClient distribution;
         private ReleaseManifest installedRelease;
         private bool playerReady;
@@ -141,7 +141,7 @@ namespace PriveDor
             };
             // Health is reported only after the first frame has rendered, so a self-update is
             // confirmed only when the new build can draw its window. Failures become status text
-            // instead of exceptions.
+            // instead of exceptions, kept apart so that the launcher check does not overwrite them.
             ContentRendered += (s, e) =>
             {
                 if (!playerMode) return;
@@ -150,7 +150,7 @@ namespace PriveDor
                     if (healthJob != null) LauncherSelfUpdate.MarkHealthy(typeof(Program).Assembly.Location, healthJob, healthToken, LauncherSelfUpdate.EmbeddedKey());
                     else LauncherSelfUpdate.RecoverRendered(typeof(Program).Assembly.Location, LauncherSelfUpdate.EmbeddedKey());
                 }
-                catch (Exception ex) { launcherStatus = T("Відновлення лаунчера: ", "Восстановление лаунчера: ") + ex.Message; }
+                catch (Exception ex) { recoveryStatus = T("Відновлення лаунчера: ", "Восстановление лаунчера: ") + ex.Message + " · "; }
             };
             PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape && modalLayer != null) { CloseModal(); e.Handled = true; } };
             Render();
@@ -408,7 +408,7 @@ namespace PriveDor
             Text(pageLayer, T("Клієнт: ", "Клиент: ") + TargetLabel() + (installedRelease == null ? "" : " · rev " + installedRelease.Sequence), 38, 207, 770, 34, 22, "#EDF5FF", true);
             Text(pageLayer, settings.ClientFolder, 38, 249, 760, 46, 18, "#BED3E9", false);
             SettingButton(T("Папка клієнта / адреса завантаження…", "Папка клиента / адрес загрузки…"), "client-folder", 38, 300, 747, false, ShowInstallOptions);
-            Text(pageLayer, T("Лаунчер: ", "Лаунчер: ") + "1.1.0.2 · " + launcherStatus, 38, 363, 760, 48, 19, "#E5C594", false);
+            Text(pageLayer, T("Лаунчер: ", "Лаунчер: ") + "1.1.0.2 · " + recoveryStatus + launcherStatus, 38, 363, 760, 48, 19, "#E5C594", false);
             var b = ButtonAt(pageLayer, launcherUpdate == null ? T("Перевірити лаунчер", "Проверить лаунчер") : T("Оновити лаунчер до ", "Обновить лаунчер до ") + launcherUpdate.Version, "launcher-update", 38, 421, 747, 46,
                 () => { if (launcherUpdate == null) CheckLauncherUpdate(); else ApplyLauncherUpdate(); });
             b.FontSize = 21; b.Background = Brush("#60102138"); b.BorderBrush = Brush("#38526D");
@@ -433,7 +433,8 @@ namespace PriveDor
             // is never blocked by it.
             try { launcherUpdate = await Task.Factory.StartNew(() => SelfUpdater(null).Check(new HttpFeed(new Uri(channel.LauncherFeedUrl)), control)); launcherStatus = launcherUpdate == null ? T("актуальна версія", "актуальная версия") : T("доступна ", "доступна ") + launcherUpdate.Version; }
             catch (Exception) { launcherStatus = T("канал недоступний · гра не блокується", "канал недоступен · игра не блокируется"); }
-            finally { launcherCheck = null; control.Dispose(); if (IsLoaded && page == "about") Render(); }
+            // An open dialog is put back after the rerender, so its typed values are kept.
+            finally { launcherCheck = null; control.Dispose(); if (IsLoaded && page == "about") { var open = modalLayer; Render(); if (open != null) canvas.Children.Add(modalLayer = open); } }
         }
         private async void ApplyLauncherUpdate()
         {
@@ -458,10 +459,11 @@ namespace PriveDor
             catch (OperationCanceledException) { outcome = "cancelled"; }
             catch (Exception ex) { outcome = "error"; resultDetail = ex.Message; }
             finally { timer.Stop(); work = null; control.Dispose(); }
-            // Close only once the helper has started; Closing no longer cancels because work was
-            // cleared in finally, so the window exits and leaves the replacement to the helper.
+            // Close once the helper has started; Closing no longer cancels because work was
+            // cleared in finally, so the window exits and leaves the replacement to the helper. A
+            // close requested during the run also happens here, unless an error is shown.
             if (broker) Close();
-            else { Render(); if (outcome == "error") Info(T("Оновлення лаунчера", "Обновление лаунчера"), resultDetail); }
+            else { Render(); if (outcome == "error") { closeAfterWork = false; Info(T("Оновлення лаунчера", "Обновление лаунчера"), resultDetail); } else if (closeAfterWork) Close(); }
         }
         private string TargetLabel()
         {
