@@ -305,13 +305,13 @@ namespace PriveDor
                 Background = new LinearGradientBrush(Color.FromRgb(5, 19, 35), Color.FromRgb(3, 15, 29), 90),
                 IsHitTestVisible = false
             };
-            var abertura = new GeometryGroup();
-            abertura.Children.Add(new EllipseGeometry(new System.Windows.Point(466, 7), 31, 27));
-            abertura.Children.Add(new EllipseGeometry(new System.Windows.Point(466, 448), 31, 27));
+            var openings = new GeometryGroup();
+            openings.Children.Add(new EllipseGeometry(new System.Windows.Point(466, 7), 31, 27));
+            openings.Children.Add(new EllipseGeometry(new System.Windows.Point(466, 448), 31, 27));
             shelf.Clip = new CombinedGeometry(
                 GeometryCombineMode.Exclude,
                 new RectangleGeometry(new Rect(0, 0, 458, 446)),
-                abertura
+                openings
             );
             AutomationProperties.SetAutomationId(shelf, "reserved-sidebar");
             Put(canvas, shelf, 1160, 298, 458, 446);
@@ -324,12 +324,12 @@ namespace PriveDor
             ButtonAt(canvas, T("Усі →", "Все →"), "all-news", 1512, 257, 93, 39, () => ChangePage("news")).FontSize = 20;
             string[] titles = Titles();
             string[] summaries = Summaries();
-            double[] yy = { 300, 423, 540, 645 };
+            double[] tops = { 300, 423, 540, 645 };
             for (int i = 0; i < 4; i++)
             {
                 // The loop variable is copied so each click handler keeps its own card index.
                 int index = i;
-                double y = yy[i];
+                double y = tops[i];
                 Text(canvas, T("ПРИКЛАД НОВИНИ", "ПРИМЕР НОВОСТИ"), 1337, y + 8, 264, 23, 14, "#8DA8C2", false);
                 Text(canvas, titles[i], 1337, y + 31, 266, 31, 22, "#F1F6FF", true);
                 Text(canvas, summaries[i], 1337, y + 63, 264, i < 2 ? 46 : 29, 18, "#B7CADF", false);
@@ -442,19 +442,19 @@ namespace PriveDor
             // use the same progress footer and work slot.
             if (work != null || launcherCheck != null) return;
             var control = new WorkControl(); work = control;
-            bool broker = false;
+            bool helperStarted = false;
             outcome = "running"; latest = new UpdateProgress { Stage = "launcher-manifest", Detail = "" };
             timer.Start(); Render();
-            string folder;
+            string jobPath;
             try
             {
-                folder = await Task.Factory.StartNew(() => SelfUpdater(p => latest = p).Prepare(new HttpFeed(new Uri(channel.LauncherFeedUrl)), control));
+                jobPath = await Task.Factory.StartNew(() => SelfUpdater(p => latest = p).Prepare(new HttpFeed(new Uri(channel.LauncherFeedUrl)), control));
                 // A cancel that arrives after Prepare returns must still stop the helper from
                 // starting, so the token is checked again here.
                 control.Check();
                 // The helper handle is disposed at once; reaching the next statement without an
                 // exception is what marks the hand-off as successful.
-                using (var s = SelfUpdater(null).StartHelper(folder)) broker = true;
+                using (SelfUpdater(null).StartHelper(jobPath)) helperStarted = true;
             }
             catch (OperationCanceledException) { outcome = "cancelled"; }
             catch (Exception ex) { outcome = "error"; resultDetail = ex.Message; }
@@ -462,7 +462,7 @@ namespace PriveDor
             // Close once the helper has started; Closing no longer cancels because work was
             // cleared in finally, so the window exits and leaves the replacement to the helper. A
             // close requested during the run also happens here, unless an error is shown.
-            if (broker) Close();
+            if (helperStarted) Close();
             else { Render(); if (outcome == "error") { closeAfterWork = false; Info(T("Оновлення лаунчера", "Обновление лаунчера"), resultDetail); } else if (closeAfterWork) Close(); }
         }
         private string TargetLabel()
@@ -587,9 +587,9 @@ namespace PriveDor
                 {
                     // The lab public key is embedded; a missing resource is an error, not an
                     // unsigned run.
-                    string pem; using (var stream = typeof(LauncherWindow).Assembly.GetManifestResourceStream("PriveDor.LabKey"))
-                    { if (stream == null) throw new InvalidDataException("Embedded lab public key is missing."); using (var reader = new StreamReader(stream)) pem = reader.ReadToEnd(); }
-                    using (var engine = new UpdateEngine(Path.Combine(labRoot, "client"), pem, p => latest = p))
+                    string publicKey; using (var stream = typeof(LauncherWindow).Assembly.GetManifestResourceStream("PriveDor.LabKey"))
+                    { if (stream == null) throw new InvalidDataException("Embedded lab public key is missing."); using (var reader = new StreamReader(stream)) publicKey = reader.ReadToEnd(); }
+                    using (var engine = new UpdateEngine(Path.Combine(labRoot, "client"), publicKey, p => latest = p))
                     {
                         var feed = new LocalFeed(Path.Combine(labRoot, "feed"));
                         return install ? engine.Apply(feed, control) : engine.Verify(feed, control);

@@ -108,7 +108,7 @@ namespace PriveDor.Updating {
   /// </summary>
   public static void RecoverRendered(string executable,string publicKey){ string parent=Path.Combine(Path.GetDirectoryName(executable),".ky-launcher-update"),active=Path.Combine(parent,"active.json"); if(!File.Exists(active)) return; var id=UpdateIO.ReadJson<string>(UpdateIO.ReadLimited(active,1024)); if(id==null||!Regex.IsMatch(id,"^[0-9a-f]{32}$")) throw new InvalidDataException("Invalid pending launcher ID."); string path=Path.Combine(parent,"jobs",id,"job.json"),folder; LauncherRelease release; var job=ReadJob(path,publicKey,out folder,out release); string current=UpdateIO.HashFile(executable); if(current==release.Sha256){ if(job.Phase!="committed"){MarkHealthy(executable,path,job.Token,publicKey);Commit(path,job,release);} return;} if(current!=job.OldHash) throw new IOException("Launcher recovery conflict; backups retained."); }
   public static int RunHelper(string path,string publicKey,int healthTimeoutMilliseconds){
-   string folder; LauncherRelease release; var job=ReadJob(path,publicKey,out folder,out release); bool renamed=false; Process child=null;
+   string folder; LauncherRelease release; var job=ReadJob(path,publicKey,out folder,out release); bool parentExited=false; Process child=null;
    // The name hashes the lowercased target, so helpers for one target in any casing exclude each
    // other within the session.
    using(var mutex=new Mutex(false,"Local\\PriveDor.LauncherSelf."+UpdateIO.Hash(Encoding.UTF8.GetBytes(job.Target.ToLowerInvariant())))) {
@@ -125,7 +125,7 @@ namespace PriveDor.Updating {
     // ArgumentException means no such process exists.
     try { using(Process old=Process.GetProcessById(job.ParentPid)) { if(old.StartTime.ToUniversalTime().Ticks==job.ParentStartTicks && !old.WaitForExit(120000)) throw new IOException("Current launcher did not exit."); } } catch(ArgumentException) {}
     // From here on, the catch may relaunch a target still at the old hash.
-    renamed=true; if(UpdateIO.HashFile(job.Target)!=job.OldHash) throw new IOException("Launcher target changed during handoff.");
+    parentExited=true; if(UpdateIO.HashFile(job.Target)!=job.OldHash) throw new IOException("Launcher target changed during handoff.");
     // File.Replace consumes its source, so copies are swapped in and candidate.exe and
     // previous.exe stay intact.
     string previous=Path.Combine(folder,"previous.exe"),replacement=Path.Combine(folder,"replacement.exe"); UpdateIO.CopyDurable(job.Target,previous); UpdateIO.CopyDurable(Path.Combine(folder,"candidate.exe"),replacement);
@@ -139,7 +139,7 @@ namespace PriveDor.Updating {
       // new build is kept as failed.exe.
       string backup=Path.Combine(folder,"previous.exe"); if(File.Exists(backup)&&UpdateIO.HashFile(backup)==job.OldHash&&UpdateIO.HashFile(job.Target)==release.Sha256){ string restore=Path.Combine(folder,"restore.exe"); UpdateIO.CopyDurable(backup,restore); File.Replace(restore,job.Target,Path.Combine(folder,"failed.exe")); job.Phase="rolled-back"; UpdateIO.Atomic(path,UpdateIO.Json(job)); }
       UpdateIO.Atomic(Path.Combine(folder,"error.json"),UpdateIO.Json(ex.Message));
-      if(renamed&&UpdateIO.HashFile(job.Target)==job.OldHash)Process.Start(new ProcessStartInfo(job.Target,"--ky-self-rolled-back"){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(job.Target)});
+      if(parentExited&&UpdateIO.HashFile(job.Target)==job.OldHash)Process.Start(new ProcessStartInfo(job.Target,"--ky-self-rolled-back"){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(job.Target)});
       // Every failure after the mutex is held returns 1 instead of throwing.
       return 1;
     }
