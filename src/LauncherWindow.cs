@@ -76,7 +76,7 @@ namespace PriveDor
             if (playerMode) settings.FeedUrl = channel.ResolveClientFeed(settings.FeedUrl);
             // A marker file next to the executable means the launcher lives inside an installed
             // client, so that folder overrides the saved one.
-            if (playerMode && File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".privedor-player")))
+            if (playerMode && File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PlayerInstallPolicy.MarkerName)))
                 settings.ClientFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
             Title = playerMode ? "PriveDor — Player Launcher" : "PriveDor — Launcher Lab 0.2";
             WindowStyle = WindowStyle.None;
@@ -99,7 +99,7 @@ namespace PriveDor
             skin.Freeze();
             // The canvas layout uses absolute design coordinates, so any other skin size would
             // misplace every control.
-            if (skin.PixelWidth != 1672 || skin.PixelHeight != 941)
+            if (skin.PixelWidth != DesignWidth || skin.PixelHeight != DesignHeight)
                 throw new InvalidDataException("Unexpected skin size. Expected 1672 x 941.");
             buttonStyle = (Style)XamlReader.Parse(@"
 <Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>
@@ -235,7 +235,7 @@ namespace PriveDor
             dragArea.MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch (InvalidOperationException) { } };
             Put(canvas, dragArea, 290, 10, 720, 240);
 
-            Text(canvas, playerMode ? "v1.1.0.2" : "● LAB 0.2", 1047, 201, 155, 30, 19, "#EBCE92", true);
+            Text(canvas, playerMode ? "v" + LauncherBuild.Version : "● LAB 0.2", 1047, 201, 155, 30, 19, "#EBCE92", true);
             ButtonAt(canvas, playerMode ? T("КЛІЄНТ", "КЛИЕНТ") : "ТЕСТ", "server", 1207, 195, 97, 38,
                 () => { if (playerMode) ChangePage("about"); else Info(T("Ізольований тест", "Изолированный тест"), T("Оновлення справжні, але лише для синтетичних файлів у папці lab/client. Джерело — локальна папка lab/feed. Сервер гри не підключений.", "Обновления настоящие, но только для синтетических файлов в папке lab/client. Источник — локальная папка lab/feed. Игровой сервер не подключён.")); }).FontSize = 19;
             // The toggle moves from UA to RU and from any other value to UA, then saves and
@@ -408,7 +408,7 @@ namespace PriveDor
             Text(pageLayer, T("Клієнт: ", "Клиент: ") + TargetLabel() + (installedRelease == null ? "" : " · rev " + installedRelease.Sequence), 38, 207, 770, 34, 22, "#EDF5FF", true);
             Text(pageLayer, settings.ClientFolder, 38, 249, 760, 46, 18, "#BED3E9", false);
             SettingButton(T("Папка клієнта / адреса завантаження…", "Папка клиента / адрес загрузки…"), "client-folder", 38, 300, 747, false, ShowInstallOptions);
-            Text(pageLayer, T("Лаунчер: ", "Лаунчер: ") + "1.1.0.2 · " + recoveryStatus + launcherStatus, 38, 363, 760, 48, 19, "#E5C594", false);
+            Text(pageLayer, T("Лаунчер: ", "Лаунчер: ") + LauncherBuild.Version + " · " + recoveryStatus + launcherStatus, 38, 363, 760, 48, 19, "#E5C594", false);
             var b = ButtonAt(pageLayer, launcherUpdate == null ? T("Перевірити лаунчер", "Проверить лаунчер") : T("Оновити лаунчер до ", "Обновить лаунчер до ") + launcherUpdate.Version, "launcher-update", 38, 421, 747, 46,
                 () => { if (launcherUpdate == null) CheckLauncherUpdate(); else ApplyLauncherUpdate(); });
             b.FontSize = 21; b.Background = Brush("#60102138"); b.BorderBrush = Brush("#38526D");
@@ -732,7 +732,7 @@ namespace PriveDor
         {
             return !string.IsNullOrWhiteSpace(settings.ClientFolder) &&
                 File.Exists(Path.Combine(settings.ClientFolder, "package-manifest.json")) &&
-                !File.Exists(Path.Combine(settings.ClientFolder, ".privedor-player"));
+                !File.Exists(Path.Combine(settings.ClientFolder, PlayerInstallPolicy.MarkerName));
         }
 
         private void ShowInstallOptions()
@@ -771,7 +771,7 @@ namespace PriveDor
                     if (!string.IsNullOrWhiteSpace(feed.Text)) new HttpFeed(new Uri(feed.Text.Trim(), UriKind.Absolute));
                     // A non-empty folder is accepted only if it is already a player install or a
                     // ready package, so no other folder content is mixed with client files.
-                    if (Directory.Exists(folderResult) && Directory.GetFileSystemEntries(folderResult).Length > 0 && !File.Exists(Path.Combine(folderResult, ".privedor-player")) && !File.Exists(Path.Combine(folderResult, "package-manifest.json")))
+                    if (Directory.Exists(folderResult) && Directory.GetFileSystemEntries(folderResult).Length > 0 && !File.Exists(Path.Combine(folderResult, PlayerInstallPolicy.MarkerName)) && !File.Exists(Path.Combine(folderResult, "package-manifest.json")))
                         throw new IOException(T("Це не готовий пакет PriveDor. Обери іншу папку.", "Это не готовый пакет PriveDor. Выбери другую папку."));
                     settings.ClientFolder = folderResult; settings.FeedUrl = feed.Text.Trim(); SaveSettings();
                     // Cached install state is cleared because it belongs to the old folder; the

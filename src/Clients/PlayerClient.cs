@@ -195,7 +195,7 @@ namespace PriveDor.Updating
     [DataContract]
     public sealed class LauncherRelease
     {
-        [DataMember] public int Schema = 1; [DataMember] public string Channel = "privedor-launcher"; [DataMember] public int Sequence; [DataMember] public string Version; [DataMember] public long Size; [DataMember] public string Sha256; [DataMember] public string PublishedUtc; [DataMember] public string ExpiresUtc;
+        [DataMember] public int Schema = 1; [DataMember] public string Channel = Identity; [DataMember] public int Sequence; [DataMember] public string Version; [DataMember] public long Size; [DataMember] public string Sha256; [DataMember] public string PublishedUtc; [DataMember] public string ExpiresUtc;
         public const string Identity="privedor-launcher";
     }
 

@@ -38,7 +38,7 @@ namespace PriveDor.Updating {
    var release=UpdateIO.ReadJson<LauncherRelease>(raw);
    // Example: a release is valid only if published at most 5 minutes ahead of now, unexpired,
    // expiring after publication and at most 90 days after it, with a size from 1 KiB to 64 MiB.
-   if(release==null||release.Schema!=1||release.Channel!="privedor-launcher"||release.Sequence<1||!Version.TryParse(release.Version,out _)||release.Size<1024||release.Size>67108864||!UpdateIO.IsHash(release.Sha256)||!DateTimeOffset.TryParse(release.PublishedUtc,CultureInfo.InvariantCulture,DateTimeStyles.None,out var published)||!DateTimeOffset.TryParse(release.ExpiresUtc,CultureInfo.InvariantCulture,DateTimeStyles.None,out var expires)||published>DateTimeOffset.UtcNow.AddMinutes(5)||expires<=DateTimeOffset.UtcNow||expires<=published||expires>published.AddDays(90)) throw new InvalidDataException("Invalid or expired launcher release.");
+   if(release==null||release.Schema!=1||release.Channel!=LauncherRelease.Identity||release.Sequence<1||!Version.TryParse(release.Version,out _)||release.Size<1024||release.Size>67108864||!UpdateIO.IsHash(release.Sha256)||!DateTimeOffset.TryParse(release.PublishedUtc,CultureInfo.InvariantCulture,DateTimeStyles.None,out var published)||!DateTimeOffset.TryParse(release.ExpiresUtc,CultureInfo.InvariantCulture,DateTimeStyles.None,out var expires)||published>DateTimeOffset.UtcNow.AddMinutes(5)||expires<=DateTimeOffset.UtcNow||expires<=published||expires>published.AddDays(90)) throw new InvalidDataException("Invalid or expired launcher release.");
    return release;
   }
   LauncherRelease Load(IUpdateFeed feed,WorkControl control,out byte[] raw,out byte[] signature){

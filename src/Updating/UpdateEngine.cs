@@ -44,7 +44,7 @@ namespace PriveDor.Updating
         {
             // Lab and player releases use different schema and channel values, so a manifest
             // signed for one mode is refused in the other.
-            if (manifest == null || manifest.Schema != (player == null ? 1 : 2) || manifest.Channel != (player == null ? "launcher-lab" : "privedor-player") || manifest.Sequence <= 0 || manifest.Files == null || manifest.Files.Count == 0 || manifest.Files.Count > (player == null ? 10000 : 200000)) throw new InvalidDataException("Unsupported manifest.");
+            if (manifest == null || manifest.Schema != (player == null ? 1 : 2) || manifest.Channel != (player == null ? "launcher-lab" : PlayerInstallPolicy.Channel) || manifest.Sequence <= 0 || manifest.Files == null || manifest.Files.Count == 0 || manifest.Files.Count > (player == null ? 10000 : 200000)) throw new InvalidDataException("Unsupported manifest.");
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var objects = new Dictionary<string, long>(); long total = 0;
             foreach (var f in manifest.Files)
@@ -99,7 +99,7 @@ namespace PriveDor.Updating
                 if (!File.Exists(p) || (!f.Seed && (new FileInfo(p).Length != f.Size || UpdateIO.HashFile(p, control) != f.Sha256))) throw new IOException("Prepared client does not match this signed release: " + f.Path);
                 if (progress != null) progress(new UpdateProgress { Stage = "verify", Done = ++checkedCount, Total = r.Files.Count, Detail = f.Path }); }
             if (!package) throw new InvalidDataException("A signed standalone package identity is required.");
-            string marker = Path.Combine(root, ".privedor-player"); if (!File.Exists(marker)) UpdateIO.Atomic(marker, Encoding.UTF8.GetBytes("PRIVEDOR-PLAYER-INSTALL-v1"));
+            string marker = Path.Combine(root, PlayerInstallPolicy.MarkerName); if (!File.Exists(marker)) UpdateIO.Atomic(marker, Encoding.UTF8.GetBytes(PlayerInstallPolicy.Marker));
             using (var e = new UpdateEngine(root, publicKey, progress, new PlayerInstallPolicy()))
             {
                 e.Recover(); byte[] raw, sig; var accepted = e.Load(feed, control, out raw, out sig);
