@@ -39,10 +39,9 @@ namespace PriveDor
                     return LauncherSelfUpdate.RunHelper(
                         args[1], LauncherSelfUpdate.EmbeddedKey(), 45000);
                 var app = new Application();
-                bool player = IsPlayerBuild();
                 // Health-check arguments are passed only when exactly three arguments are given;
                 // otherwise both are null and the window opens normally.
-                return app.Run(new LauncherWindow(player,
+                return app.Run(new LauncherWindow(IsPlayerBuild(),
                     args.Length == 3 && args[0] == "--ky-self-health" ? args[1] : null,
                     args.Length == 3 && args[0] == "--ky-self-health" ? args[2] : null));
             }

@@ -41,7 +41,7 @@ namespace PriveDor.Clients
         }
         public static ClientBindingConfig LoadConfig(string path) { return UpdateIO.ReadJson<ClientBindingConfig>(UpdateIO.ReadLimited(path, 16 * 1024)); }
         public static ClientBaseline LoadBaseline(string path) { return UpdateIO.ReadJson<ClientBaseline>(UpdateIO.ReadLimited(path, 64 * 1024 * 1024)); }
-        public static bool Inside(string path, string directory) { string a=path.TrimEnd('\\'); return string.Equals(a, directory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || path.StartsWith(directory.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase); }
+        public static bool Inside(string path, string directory) { return string.Equals(path.TrimEnd('\\'), directory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) || path.StartsWith(directory.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase); }
         public static string Canonical(string path)
         {
             if (string.IsNullOrEmpty(path)) throw new InvalidDataException("Missing path.");

@@ -71,8 +71,7 @@ namespace PriveDor.Updating {
         /// still throws once cancelled.
         /// </summary>
         public void Check() {
-            CancellationToken token = source.Token;
-            token.ThrowIfCancellationRequested();
+            source.Token.ThrowIfCancellationRequested();
             gate.Wait(source.Token);
             source.Token.ThrowIfCancellationRequested();
         }
